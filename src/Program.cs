@@ -78,9 +78,11 @@ class Program {
     // choose arbitrary base and keep displacement small
     ulong baseAddr = 0x180000000ul;
     ulong modbase = SymLoadModuleExW(proc, IntPtr.Zero, dllPath, null, baseAddr, 0, IntPtr.Zero, 0);
+    // Taken at once: Console.WriteLine's own calls replace the last error.
+    int loadErr = Marshal.GetLastWin32Error();
     Console.WriteLine("modbase 0x" + modbase.ToString("X"));
     if (modbase == 0) {
-      Console.WriteLine("SymLoadModuleExW failed " + Marshal.GetLastWin32Error());
+      Console.WriteLine("SymLoadModuleExW failed " + loadErr);
       return 1;
     }
 
