@@ -94,8 +94,7 @@ class Program {
     // field and fails the call if it counts the full 1024 inline characters.
     si.SizeOfStruct = (uint)Marshal.SizeOf(typeof(SYMBOL_INFO)) - MAX_SYM_NAME; // per docs
     si.MaxNameLen = MAX_SYM_NAME;
-    ulong disp;
-    bool ok = SymFromAddr(proc, addr, out disp, ref si);
+    bool ok = SymFromAddr(proc, addr, out ulong disp, ref si);
     Console.WriteLine("SymFromAddr " + ok + " err " + Marshal.GetLastWin32Error());
     if (ok) {
       Console.WriteLine("name " + si.Name);
@@ -106,8 +105,7 @@ class Program {
 
     IMAGEHLP_LINE64 line = new IMAGEHLP_LINE64();
     line.SizeOfStruct = (uint)Marshal.SizeOf(typeof(IMAGEHLP_LINE64));
-    uint lineDisp;
-    bool okLine = SymGetLineFromAddr64(proc, addr, out lineDisp, ref line);
+    bool okLine = SymGetLineFromAddr64(proc, addr, out uint lineDisp, ref line);
     Console.WriteLine("SymGetLineFromAddr64 " + okLine + " err " + Marshal.GetLastWin32Error());
     if (okLine) {
       // FileName points into DbgHelp's own narrow-character buffer, so it is read as ANSI, not
